@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace ZenreDor
+{
+    public partial class App : Application
+    {
+    }
+    
+}
