@@ -26,9 +26,6 @@ namespace ZenreDor
             // Событие, вызываемое по завершении анимации для закрытия окна и открытия MainWindow
             animation.Completed += (s, e) => OpenMainWindow();
 
-            // Запускаем анимацию свойства Value у ProgressBar
-            LoadingBar.BeginAnimation(ProgressBar.ValueProperty, animation);
-
             // Обновляем текстовый элемент для отображения текущего процента загрузки
             Storyboard storyboard = new Storyboard();
             storyboard.Children.Add(animation);
