@@ -215,6 +215,8 @@ namespace ZenreDor
             {
                 UpdateInfo.Visibility = Visibility.Hidden;
                 Button_StartGame.Visibility = Visibility.Visible;
+                Button_StartGame.IsEnabled = true;
+                TextBlock_StartGame.Text = "Играть";
                 MessageBox.Show($"Ошибка при установке обновления: {ex.Message}");
             }
         }
