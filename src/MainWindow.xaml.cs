@@ -147,12 +147,14 @@ namespace ZenreDor
                 DateTime startTime = DateTime.Now;
                 DateTime lastUpdate = startTime;
                 long lastBytes = 0;
+                string localVersion = ReadLocalVersion();
 
                 foreach (var fileInfo in versionInfo.files)
                 {
-                    if (!File.Exists(fileInfo.path))
+                    if (!File.Exists(fileInfo.path) || (localVersion != versionInfo.version && !fileInfo.isLauncher))
                     {
                         var response2 = await client.GetAsync(fileInfo.url, HttpCompletionOption.ResponseHeadersRead);
+                        response2.EnsureSuccessStatusCode();
                         long totalBytesForFile = response2.Content.Headers.ContentLength ?? 0;
                         totalBytes += totalBytesForFile;
                         lastBytes = 0;
