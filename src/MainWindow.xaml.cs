@@ -153,9 +153,9 @@ namespace ZenreDor
                 {
                     if (!File.Exists(fileInfo.path) || (localVersion != versionInfo.version && !fileInfo.isLauncher))
                     {
-                        var response2 = await client.GetAsync(fileInfo.url, HttpCompletionOption.ResponseHeadersRead);
-                        response2.EnsureSuccessStatusCode();
-                        long totalBytesForFile = response2.Content.Headers.ContentLength ?? 0;
+                        var fileResponse = await client.GetAsync(fileInfo.url, HttpCompletionOption.ResponseHeadersRead);
+                        fileResponse.EnsureSuccessStatusCode();
+                        long totalBytesForFile = fileResponse.Content.Headers.ContentLength ?? 0;
                         totalBytes += totalBytesForFile;
                         lastBytes = 0;
 
@@ -166,7 +166,7 @@ namespace ZenreDor
                             Directory.CreateDirectory(parentDirectory);
                         }
 
-                        using (var stream = await response2.Content.ReadAsStreamAsync())
+                        using (var stream = await fileResponse.Content.ReadAsStreamAsync())
                         {
                             using (var fileStream = new FileStream(fileInfo.path, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                             {
