@@ -263,7 +263,7 @@ namespace ZenreDor
                 if (File.Exists(Environment.CurrentDirectory + "\\RustClient.exe"))
                 {
                     var startArguments = @"-logfile Rust.log -show-screen-selector";
-                    var startInfo = new Process()
+                    var gameProcess = new Process()
                     {
                         StartInfo =
                         {
@@ -271,7 +271,7 @@ namespace ZenreDor
                             FileName = Environment.CurrentDirectory + "\\RustClient.exe"
                         }
                     };
-                    startInfo.Start();
+                    gameProcess.Start();
                     Close();
                 }
                 else
