@@ -119,7 +119,7 @@ namespace ZenreDor
             }
         }
 
-        private async Task DownloadAndExtractFile(string fileUrl, string destinationPath)
+        private async Task DownloadFile(string fileUrl, string destinationPath)
         {
             try
             {
