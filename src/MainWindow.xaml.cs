@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace ZenreDor
 {
@@ -285,17 +284,17 @@ namespace ZenreDor
 
         private void Discord_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://discord.gg/YOUR_DISCORD_INVITE");
+            Process.Start("https://discord.gg/YOUR_DISCORD_INVITE");
         }
 
         private void VK_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://vk.com/YOUR_VK_GROUP");
+            Process.Start("https://vk.com/YOUR_VK_GROUP");
         }
 
         private void Shop_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://YOUR_SHOP_URL");
+            Process.Start("https://YOUR_SHOP_URL");
         }
     }
 }
